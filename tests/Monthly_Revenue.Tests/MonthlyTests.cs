@@ -79,10 +79,11 @@ namespace Monthly_Revenue.Tests
             Run(dir, "1");
             Run(dir, "2");
 
-            Assert.Equal(2, Report(dir, 1).Length);
-            Assert.Equal("2001 [月營收年成長= 25%] [累計月營收成長率= 5%]", Report(dir, 1)[0]);
-            Assert.Equal(2, Report(dir, 2).Length);
-            Assert.Equal("2001 [月營收年成長= 21%] [累計月營收成長率= 6%]", Report(dir, 2)[0]);
+            string[] first = Report(dir, 1), second = Report(dir, 2);
+            Assert.Equal(2, first.Length);
+            Assert.Equal("2001 [月營收年成長= 25%] [累計月營收成長率= 5%]", first[0]);
+            Assert.Equal(2, second.Length);
+            Assert.Equal("2001 [月營收年成長= 21%] [累計月營收成長率= 6%]", second[0]);
         }
 
         [Fact]
