@@ -77,10 +77,13 @@ namespace Monthly_Revenue
 
             try
             {
-                // A typed month overrides the computed one. Pressing only ENTER makes the
-                // conversion throw, so "Wrong input" is printed and the computed month is kept.
+                // A typed month from 1 to 12 overrides the computed one. Pressing only ENTER or
+                // typing any other month throws, so "Wrong input" is printed and the computed month is kept.
+                int typed = Convert.ToInt32(s);
+                if (typed < 1 || typed > 12)
+                    throw new ArgumentOutOfRangeException(nameof(s));
                 if(args!=null)
-                   pricing_month = Convert.ToInt32(s);
+                   pricing_month = typed;
             }
             catch
             {
@@ -141,7 +144,7 @@ namespace Monthly_Revenue
                 try
                 {                 
                     // A cached page is reused whenever it can be read. Any read failure causes a
-                    // fresh download, which then overwrites the cache file.
+                    // fresh download, which then overwrites the cache file when the server answers 200.
                     str = System.IO.File.ReadAllText(@"Revenue\" + this.id + ".xml");
                 }
                 catch
@@ -155,7 +158,11 @@ namespace Monthly_Revenue
                     // The response bytes are decoded with the system's default code page before
                     // caching.
                     this.str = Encoding.Default.GetString((byte[])xmlHttpRequest.responseBody);
-                    System.IO.File.WriteAllText(@"Revenue\" + this.id + ".xml", str);
+                    if (xmlHttpRequest.status == 200)
+                    {
+                        System.IO.Directory.CreateDirectory("Revenue");
+                        System.IO.File.WriteAllText(@"Revenue\" + this.id + ".xml", str);
+                    }
                 }
                 judgeman();
             }

@@ -12,12 +12,14 @@ namespace MSXML2
         void open(string method, string url, object async, object user, object password);
         void send(object body);
         object responseBody { get; }
+        int status { get; }
     }
 
     public class ServerXMLHTTP60 : IServerXMLHTTPRequest2
     {
         private HttpRequestMessage request;
         private byte[] body;
+        private int code;
 
         public void open(string method, string url, object async, object user, object password)
         {
@@ -36,12 +38,18 @@ namespace MSXML2
             {
                 // The bytes are handed back whatever the status, as the COM object does.
                 this.body = response.Content.ReadAsByteArrayAsync().Result;
+                this.code = (int)response.StatusCode;
             }
         }
 
         public object responseBody
         {
             get { return body; }
+        }
+
+        public int status
+        {
+            get { return code; }
         }
     }
 }

@@ -109,20 +109,23 @@ namespace Monthly_Revenue.Tests
                     context.Response.Close();
                 }
             });
-            string dir = Folder("3001\n上市\n");
+            string dir = Folder("3001\n3002\n上市\n");
 
             Run(dir, "3", server);
 
             Assert.Equal(page, File.ReadAllText(Path.Combine(dir, @"Revenue\3001.xml")));
+            Assert.False(File.Exists(Path.Combine(dir, @"Revenue\3002.xml")));
             Assert.StartsWith("3001 [月營收年成長= 25%]", Report(dir, 3)[0]);
         }
 
-        [Fact]
-        public void EnterAloneKeepsTheMonthComputedFromToday()
+        [Theory]
+        [InlineData("")]
+        [InlineData("13")]
+        public void EnterAloneOrAMonthOutOfRangeKeepsTheMonthComputedFromToday(string input)
         {
-            string dir = Folder("上市\n");
+            string dir = Folder("1101\n上市\n", ("1101", Page("25/5")));
 
-            string output = Run(dir, "");
+            string output = Run(dir, input);
 
             DateTime period = DateTime.Now.AddMonths(DateTime.Now.Day < 12 ? -2 : -1);
             Assert.Contains("Wrong input", output);
