@@ -170,41 +170,41 @@ namespace Monthly_Revenue
             {
                 
                 // Matches each data cell by its centered "ttt" class and percent width attribute.
-                // Each match's text is then located again by IndexOf, starting from the cursor
-                // num1, so repeated identical tags are read in document order.
-                string a2 = @"<td class=""ttt"" align=""center"" width=""([" + 0 + "-" + 9 + @"])*%"">";
-                string a22 = @"</td>";
-                int num1 = 0;
-                int num2 = 0;
-                int num3 = 0;
-                Regex r = new Regex(a2);
-                MatchCollection mc = r.Matches(this.str);
+                // Each match's text is then located again by IndexOf, starting from the
+                // cursor, so repeated identical tags are read in document order.
+                string cellTag = @"<td class=""ttt"" align=""center"" width=""([0-9])*%"">";
+                string closeTag = @"</td>";
+                int cursor = 0;
+                int row = 0;
+                int column = 0;
+                Regex cellRegex = new Regex(cellTag);
+                MatchCollection matches = cellRegex.Matches(this.str);
                 this.allvalue = new double[rowNum, columnNum];
-                foreach (Match mh in mc)
+                foreach (Match match in matches)
                 {
-                    a2 = mh.Value;
-                    int num4 = str.IndexOf(a2);
+                    cellTag = match.Value;
+                    int firstIndex = str.IndexOf(cellTag);
 
-                    if (num1 == 0)
-                        num1 = num4;
+                    if (cursor == 0)
+                        cursor = firstIndex;
 
-                    int num5 = str.IndexOf(a2, num1);
-                    int num6 = str.IndexOf(a22, num5);
-                    string a4;
+                    int cellStart = str.IndexOf(cellTag, cursor);
+                    int cellEnd = str.IndexOf(closeTag, cellStart);
+                    string cellText;
                     // Rows 2, 5 and 7 are the growth-rate rows. For these, one more trailing
                     // character is dropped before the closing tag so the text can convert to a
                     // number.
-                    if (num2 == 2 || num2 == 5 || num2 == 7 )
-                        a4 = str.Substring(num5 + a2.Length, num6 - num5 - a2.Length - 1);
+                    if (row == 2 || row == 5 || row == 7 )
+                        cellText = str.Substring(cellStart + cellTag.Length, cellEnd - cellStart - cellTag.Length - 1);
                     else
-                        a4 = str.Substring(num5 + a2.Length, num6 - num5 - a2.Length);
+                        cellText = str.Substring(cellStart + cellTag.Length, cellEnd - cellStart - cellTag.Length);
 
 
-                    num1 = num6;
+                    cursor = cellEnd;
                     double value;
                     try
                     {
-                        value = Convert.ToDouble(a4);
+                        value = Convert.ToDouble(cellText);
                     }
                     catch
                     {
@@ -212,20 +212,20 @@ namespace Monthly_Revenue
                         // test and the positive cumulative test.
                         value = 0;
                     }
-                    this.allvalue[num2, num3] = value;
+                    this.allvalue[row, column] = value;
                     
                     // Cells fill the table column by column. The row index runs 0 to 8, then the
                     // column advances, and reading stops after 9 × 13 = 117 cells. A page with
                     // fewer cells leaves the remaining entries at 0.
-                    if ((num2 == 8) && (num3 == 12))
+                    if ((row == 8) && (column == 12))
                         break;                    
-                    else if (num2 == 8)
+                    else if (row == 8)
                     {
-                        num2 = 0;
-                        num3++;
+                        row = 0;
+                        column++;
                     }
                     else
-                        num2++;
+                        row++;
                 }
                 financial_ratio();
                 return true;
