@@ -30,11 +30,11 @@ namespace Monthly_Revenue
         static void Main(string[] args)
         {
             //按時間計時--軟件啓動時間
-            DateTime giveTime = DateTime.Now;
+            DateTime startTime = DateTime.Now;
             monthly_revenue revenue = new monthly_revenue();
             
             Console.WriteLine("You can input an suitable month or just press the key ENTRY.");
-            string s = Console.ReadLine();
+            string input = Console.ReadLine();
 
             // Before the 12th of the month, the report looks back two months; from the 12th on, it
             // looks back one. On the 5th of March this gives month 1, on the 20th of February
@@ -79,9 +79,9 @@ namespace Monthly_Revenue
             {
                 // A typed month from 1 to 12 overrides the computed one. Pressing only ENTER or
                 // typing any other month throws, so "Wrong input" is printed and the computed month is kept.
-                int typed = Convert.ToInt32(s);
+                int typed = Convert.ToInt32(input);
                 if (typed < 1 || typed > 12)
-                    throw new ArgumentOutOfRangeException(nameof(s));
+                    throw new ArgumentOutOfRangeException(nameof(input));
                 if(args!=null)
                    pricing_month = typed;
             }
@@ -103,12 +103,12 @@ namespace Monthly_Revenue
             //按时间计时--软件启动结束时间
             DateTime endTime = DateTime.Now;
             //获取软件启动时间
-            string a1 = (endTime - giveTime).TotalMilliseconds.ToString();
+            string elapsed = (endTime - startTime).TotalMilliseconds.ToString();
             // The report file is named year-month in the Minguo year and is opened in append mode.
             // Rerunning the same period adds to the existing file instead of replacing it.
-            using (StreamWriter stremWrite = new StreamWriter(Convert.ToString(pricing_year) + "-" + Convert.ToString(pricing_month) + ".txt", true))
+            using (StreamWriter streamWriter = new StreamWriter(Convert.ToString(pricing_year) + "-" + Convert.ToString(pricing_month) + ".txt", true))
             {
-                stremWrite.WriteLine("Time: " + a1 + "ms(毫秒)");
+                streamWriter.WriteLine("Time: " + elapsed + "ms(毫秒)");
             }
         }
         class monthly_revenue
@@ -233,47 +233,47 @@ namespace Monthly_Revenue
             private void financial_ratio()
             {
                 //monthly revenue growth
-                int num1 = 20;                
+                int minimumGrowth = 20;                
 
                 // pricing_month is used directly as the column index. Month 1 tests only its own
                 // growth, month 2 tests two months, and later months test three consecutive
                 // months. Each case also requires cumulative growth in row 7 to be positive.
                 if (Monthly.pricing_month == 1)
                 {
-                    if ((this.allvalue[5, Monthly.pricing_month] >= num1) && (this.allvalue[7,Monthly.pricing_month]> 0))
+                    if ((this.allvalue[5, Monthly.pricing_month] >= minimumGrowth) && (this.allvalue[7,Monthly.pricing_month]> 0))
                     {
-                        using (StreamWriter stremWrite1 = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt", true))
+                        using (StreamWriter streamWriter = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt", true))
                         {
-                            stremWrite1.WriteLine(this.id + " [月營收年成長= " + this.allvalue[5, Monthly.pricing_month] + "%] [累計月營收成長率= " + this.allvalue[7, Monthly.pricing_month] + "%]");
+                            streamWriter.WriteLine(this.id + " [月營收年成長= " + this.allvalue[5, Monthly.pricing_month] + "%] [累計月營收成長率= " + this.allvalue[7, Monthly.pricing_month] + "%]");
                         }
                     }
                 }
                 else if (Monthly.pricing_month == 2)
                 {
-                    if ((this.allvalue[5, Monthly.pricing_month] >= num1) && (this.allvalue[5, Monthly.pricing_month - 1] >= num1) && (this.allvalue[7, Monthly.pricing_month] > 0))
+                    if ((this.allvalue[5, Monthly.pricing_month] >= minimumGrowth) && (this.allvalue[5, Monthly.pricing_month - 1] >= minimumGrowth) && (this.allvalue[7, Monthly.pricing_month] > 0))
                     {
-                        using (StreamWriter stremWrite1 = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt", true))
+                        using (StreamWriter streamWriter = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt", true))
                         {
-                            stremWrite1.WriteLine(this.id + " [月營收年成長= " + this.allvalue[5, Monthly.pricing_month] + "%] [累計月營收成長率= " + this.allvalue[7, Monthly.pricing_month] + "%]");
+                            streamWriter.WriteLine(this.id + " [月營收年成長= " + this.allvalue[5, Monthly.pricing_month] + "%] [累計月營收成長率= " + this.allvalue[7, Monthly.pricing_month] + "%]");
                         }
                     }
                 }
                 else
                 {
-                    if ((this.allvalue[5, Monthly.pricing_month] >= num1) && (this.allvalue[5, Monthly.pricing_month - 1] >= num1) && (this.allvalue[5, Monthly.pricing_month - 2] >= num1) && (this.allvalue[7, Monthly.pricing_month] > 0))
+                    if ((this.allvalue[5, Monthly.pricing_month] >= minimumGrowth) && (this.allvalue[5, Monthly.pricing_month - 1] >= minimumGrowth) && (this.allvalue[5, Monthly.pricing_month - 2] >= minimumGrowth) && (this.allvalue[7, Monthly.pricing_month] > 0))
                     {
-                        using (StreamWriter stremWrite1 = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt", true))
+                        using (StreamWriter streamWriter = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt", true))
                         {
-                            stremWrite1.WriteLine(this.id + " [月營收年成長= " + this.allvalue[5, Monthly.pricing_month] + "%] [累計月營收成長率= " + this.allvalue[7, Monthly.pricing_month] + "%]");
+                            streamWriter.WriteLine(this.id + " [月營收年成長= " + this.allvalue[5, Monthly.pricing_month] + "%] [累計月營收成長率= " + this.allvalue[7, Monthly.pricing_month] + "%]");
                         }
                     }
                 }
             }
             private void error_id()
             {
-                using (StreamWriter stremWrite2 = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt" , true))
+                using (StreamWriter streamWriter = new StreamWriter(Convert.ToString(Monthly.pricing_year) + "-" + Convert.ToString(Monthly.pricing_month) + ".txt" , true))
                 {
-                    stremWrite2.WriteLine(this.id);
+                    streamWriter.WriteLine(this.id);
                 }
             }
         }
