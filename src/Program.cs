@@ -149,8 +149,7 @@ namespace Monthly_Revenue
                 }
                 catch
                 {
-                    ServerXMLHTTP60 http = new ServerXMLHTTP60();
-                    IServerXMLHTTPRequest2 xmlHttpRequest = (IServerXMLHTTPRequest2)http;
+                    IServerXMLHTTPRequest2 xmlHttpRequest = new ServerXMLHTTP60();
 
                     xmlHttpRequest.open("GET", "https://tw.stock.yahoo.com/d/s/earning_" + this.id + ".html", false, null, null);
                     xmlHttpRequest.send("");
