@@ -10,7 +10,7 @@ namespace Monthly_Revenue
     {
         static int year;
         static int month;
-        static int date;
+        static int day;
         public static int pricing_year;
         public static int pricing_month;
 
@@ -22,7 +22,7 @@ namespace Monthly_Revenue
             //Republic of China (Minguo) year
             year = DateTime.Now.Year - 1911;
             month = DateTime.Now.Month;
-            date = DateTime.Now.Day;
+            day = DateTime.Now.Day;
             pricing_year = year;
             pricing_month = month;
         }
@@ -41,7 +41,7 @@ namespace Monthly_Revenue
             // month 1, and on the 5th of January month 11 of the previous year.
             if (month >= 3)
             {
-                if (date < 12)
+                if (day < 12)
                 {
                     pricing_month = month - 2;
                 }
@@ -52,7 +52,7 @@ namespace Monthly_Revenue
             }
             else if (month == 2)
             {
-                if (date < 12)
+                if (day < 12)
                 {
                     pricing_month = 12;
                     pricing_year = year - 1;
@@ -64,7 +64,7 @@ namespace Monthly_Revenue
             }
             else
             {
-                if (date < 12)
+                if (day < 12)
                 {
                     pricing_month = 11;
                 }
@@ -123,7 +123,7 @@ namespace Monthly_Revenue
             //various item
             public string[] item;
             private string id;
-            private string str;
+            private string page;
             public monthly_revenue()
             { 
                 item = new string[rowNum];
@@ -145,7 +145,7 @@ namespace Monthly_Revenue
                 {                 
                     // A cached page is reused whenever it can be read. Any read failure causes a
                     // fresh download, which then overwrites the cache file when the server answers 200.
-                    str = System.IO.File.ReadAllText(@"Revenue\" + this.id + ".xml");
+                    page = System.IO.File.ReadAllText(@"Revenue\" + this.id + ".xml");
                 }
                 catch
                 {
@@ -156,16 +156,16 @@ namespace Monthly_Revenue
 
                     // The response bytes are decoded with the system's default code page before
                     // caching.
-                    this.str = Encoding.Default.GetString((byte[])xmlHttpRequest.responseBody);
+                    this.page = Encoding.Default.GetString((byte[])xmlHttpRequest.responseBody);
                     if (xmlHttpRequest.status == 200)
                     {
                         System.IO.Directory.CreateDirectory("Revenue");
-                        System.IO.File.WriteAllText(@"Revenue\" + this.id + ".xml", str);
+                        System.IO.File.WriteAllText(@"Revenue\" + this.id + ".xml", page);
                     }
                 }
-                judgeman();
+                parse_table();
             }
-            private bool judgeman()
+            private bool parse_table()
             {
                 
                 // Matches each data cell by its centered "ttt" class and percent width attribute.
@@ -177,26 +177,26 @@ namespace Monthly_Revenue
                 int row = 0;
                 int column = 0;
                 Regex cellRegex = new Regex(cellTag);
-                MatchCollection matches = cellRegex.Matches(this.str);
+                MatchCollection matches = cellRegex.Matches(this.page);
                 this.allvalue = new double[rowNum, columnNum];
                 foreach (Match match in matches)
                 {
                     cellTag = match.Value;
-                    int firstIndex = str.IndexOf(cellTag);
+                    int firstIndex = page.IndexOf(cellTag);
 
                     if (cursor == 0)
                         cursor = firstIndex;
 
-                    int cellStart = str.IndexOf(cellTag, cursor);
-                    int cellEnd = str.IndexOf(closeTag, cellStart);
+                    int cellStart = page.IndexOf(cellTag, cursor);
+                    int cellEnd = page.IndexOf(closeTag, cellStart);
                     string cellText;
                     // Rows 2, 5 and 7 are the growth-rate rows. For these, one more trailing
                     // character is dropped before the closing tag so the text can convert to a
                     // number.
                     if (row == 2 || row == 5 || row == 7 )
-                        cellText = str.Substring(cellStart + cellTag.Length, cellEnd - cellStart - cellTag.Length - 1);
+                        cellText = page.Substring(cellStart + cellTag.Length, cellEnd - cellStart - cellTag.Length - 1);
                     else
-                        cellText = str.Substring(cellStart + cellTag.Length, cellEnd - cellStart - cellTag.Length);
+                        cellText = page.Substring(cellStart + cellTag.Length, cellEnd - cellStart - cellTag.Length);
 
 
                     cursor = cellEnd;
