@@ -93,7 +93,6 @@ namespace Monthly_Revenue
             
             // The last line holds the exchange name, so the loop stops one line early.
             string[] lines = System.IO.File.ReadAllLines(@"stock_id.txt");
-            //The last line is stock exchange name
             for (int i = 0; i <= (lines.Length - 2); i++)
             {
                 revenue.WebSearch(lines[i]);
